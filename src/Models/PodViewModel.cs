@@ -30,6 +30,8 @@ public sealed class PodViewModel
     public string Name { get; init; } = "";
     public string Namespace { get; init; } = "";
     public PodPhase Status { get; init; }
+    /// <summary>Why the pod is in its state, such as "CrashLoopBackOff"; null when nothing to tell.</summary>
+    public string? StatusReason { get; init; }
     public int Restarts { get; init; }
     public string Age { get; init; } = "";
     public bool IsReady { get; init; }

@@ -455,6 +455,7 @@ public partial class MainViewModel : ObservableObject
             _selectedNamespace = Namespaces.Contains(savedNs) ? savedNs : AllNamespaces;
             OnPropertyChanged(nameof(SelectedNamespace));
             await RefreshActiveTabAsync();
+            await FetchClusterSummariesAsync();
         }
         catch (Exception ex)
         {
@@ -835,6 +836,7 @@ public partial class MainViewModel : ObservableObject
         if (IsOffline) return;
         await FollowActiveContextIfNeededAsync();
         await RefreshActiveTabAsync();
+        await FetchClusterSummariesAsync();
     }
 
     private async Task RefreshActiveTabAsync()
