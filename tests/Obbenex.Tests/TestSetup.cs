@@ -20,6 +20,8 @@ internal static class TestSetup
     {
         // %APPDATA% is XDG_CONFIG_HOME on Linux, where GetFolderPath answers only for a folder that exists.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Temp, "config")).FullName);
+        // kubectl keeps its discovery cache here instead of in the home folder.
+        Environment.SetEnvironmentVariable("KUBECACHEDIR", Path.Combine(Temp, "kube-cache"));
         Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Loc.Init();
     }
@@ -57,5 +59,34 @@ public abstract class TestBase
             if (DateTime.UtcNow > end) throw new TimeoutException("condition not met");
             await Task.Delay(50);
         }
+    }
+}
+
+/// <summary>The cluster stand-in (stubs/kube-apiserver) on a free port, fresh from its seed, with
+/// the app's kubeconfig setting pointed at the kubeconfig it writes.</summary>
+public sealed class ClusterStandIn : IDisposable
+{
+    private readonly System.Diagnostics.Process _process;
+    public string Kubeconfig { get; } = Path.Combine(TestSetup.Temp, Guid.NewGuid().ToString("n"), "kubeconfig");
+
+    public ClusterStandIn()
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(TestSetup.Stubs, "kube-apiserver"))
+        {
+            RedirectStandardOutput = true,
+            UseShellExecute = false,
+        };
+        psi.ArgumentList.Add("--kubeconfig");
+        psi.ArgumentList.Add(Kubeconfig);
+        _process = System.Diagnostics.Process.Start(psi)!;
+        var line = _process.StandardOutput.ReadLine();
+        if (line is null || !line.StartsWith("ready ")) throw new InvalidOperationException("cluster stand-in did not start");
+        AppSettings.Shared.KubeconfigPath = Kubeconfig;
+    }
+
+    public void Dispose()
+    {
+        try { _process.Kill(); _process.WaitForExit(); } catch { }
+        _process.Dispose();
     }
 }
