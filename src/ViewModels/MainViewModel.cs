@@ -289,7 +289,12 @@ public partial class MainViewModel : ObservableObject
     public LicenseService License => LicenseService.Shared;
 
     [RelayCommand]
-    private void OpenLicense() => new LicenseWindow().ShowDialog();
+    private void OpenLicense()
+    {
+        new LicenseWindow().ShowDialog();
+        // An activation in the window lifts the licence gate.
+        OnPropertyChanged(nameof(ShowLicenseGate));
+    }
 
     [RelayCommand]
     private async Task RefreshAsync() => await FetchDeploymentsAsync();
@@ -940,7 +945,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void StartPortForward(DeploymentViewModel dep)
     {
-        PortForwardWindow.ShowFor(SelectedContext, $"deployment/{dep.Name}", dep.Namespace);
+        PortForwardWindow.ShowFor(SelectedContext, $"{dep.Kind}/{dep.Name}", dep.Namespace);
     }
 
     [RelayCommand]
