@@ -11,15 +11,9 @@ public sealed class AssistantTests : TestBase, IDisposable
 
     public AssistantTests()
     {
-        var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(TestSetup.Stubs, "ollama"))
-        {
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-        };
-        _ollama = System.Diagnostics.Process.Start(psi)!;
-        var ready = _ollama.StandardOutput.ReadLine() ?? throw new InvalidOperationException("ollama stand-in did not start");
+        (_ollama, var url) = TestSetup.StartStandIn("ollama");
         AppSettings.Shared.AiProvider = AIProviderInfo.Key(AIProvider.Ollama);
-        AppSettings.Shared.AiOllamaUrl = ready["ready ".Length..];
+        AppSettings.Shared.AiOllamaUrl = url;
         AppSettings.Shared.AiModels.Clear();
     }
 

@@ -26,6 +26,20 @@ internal static class TestSetup
         Loc.Init();
     }
 
+    /// <summary>Starts a stand-in of stubs/ and waits for its `ready URL` line; the URL.</summary>
+    public static (System.Diagnostics.Process Process, string Url) StartStandIn(string name, params string[] args)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(Stubs, name), args)
+        {
+            RedirectStandardOutput = true,
+            UseShellExecute = false,
+        };
+        var process = System.Diagnostics.Process.Start(psi)!;
+        var line = process.StandardOutput.ReadLine();
+        if (line is null || !line.StartsWith("ready ")) throw new InvalidOperationException($"{name} stand-in did not start");
+        return (process, line["ready ".Length..]);
+    }
+
     private static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
@@ -71,16 +85,7 @@ public sealed class ClusterStandIn : IDisposable
 
     public ClusterStandIn()
     {
-        var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(TestSetup.Stubs, "kube-apiserver"))
-        {
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-        };
-        psi.ArgumentList.Add("--kubeconfig");
-        psi.ArgumentList.Add(Kubeconfig);
-        _process = System.Diagnostics.Process.Start(psi)!;
-        var line = _process.StandardOutput.ReadLine();
-        if (line is null || !line.StartsWith("ready ")) throw new InvalidOperationException("cluster stand-in did not start");
+        (_process, _) = TestSetup.StartStandIn("kube-apiserver", "--kubeconfig", Kubeconfig);
         AppSettings.Shared.KubeconfigPath = Kubeconfig;
     }
 
