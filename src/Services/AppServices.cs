@@ -113,10 +113,12 @@ public sealed record AIRequest(string Title, string System, string RawContent);
 /// <summary>The assistant's prompts, one per job.</summary>
 public static class AIPrompts
 {
-    // AssistantWindow turns each ```bash fence into a runnable command.
+    // AssistantWindow turns each fence into a command that TerminalView runs in Windows cmd.
     private const string Base =
         "You are a Kubernetes expert helping a developer from a desktop tray app. Answer briefly in " +
-        "markdown. Put every command in its own ```bash fence, one command per fence, ready to run.";
+        "markdown. Put every command in its own ```cmd fence, one command per fence, ready to run as " +
+        "it is in Windows cmd.exe: double quotes only (a double quote inside one is written \\\"), no " +
+        "single quotes, no bash syntax such as $(…), pipes to grep or backslash line breaks.";
 
     public static AIRequest PodDiagnosis(string podName, string collected) => new(
         Loc.T("ai_title_pod_diagnosis", podName),

@@ -18,6 +18,16 @@ public partial class MainViewModel : ObservableObject
 {
     private readonly KubernetesService _kube = KubernetesService.Shared;
 
+    /// <summary>The licence gate follows the licence: an activation lifts it, a revalidation that
+    /// ends the licence brings it back.</summary>
+    public MainViewModel()
+    {
+        License.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(LicenseService.IsExpired)) OnPropertyChanged(nameof(ShowLicenseGate));
+        };
+    }
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowWelcome))]
     [NotifyPropertyChangedFor(nameof(HasClusters))]
@@ -129,7 +139,7 @@ public partial class MainViewModel : ObservableObject
     private void OpenConnect()
     {
         new SettingsWindow(this).ShowDialog();
-        OnPropertyChanged(nameof(AiConfigured));
+        RaiseSettingsState();
     }
 
     public string SelectedContext
@@ -173,8 +183,9 @@ public partial class MainViewModel : ObservableObject
         set
         {
             // The namespace is persisted per context, but not in demo mode, where the demo names
-            // would overwrite the user's real choices.
-            if (SetProperty(ref _selectedNamespace, value))
+            // would overwrite the user's real choices. The null that the picker writes while its
+            // list is replaced is ignored, as SelectedContext ignores an empty value.
+            if (SetProperty(ref _selectedNamespace, value) && value is not null)
             {
                 if (!string.IsNullOrEmpty(SelectedContext) && !DemoMode.IsActive)
                 {
@@ -281,10 +292,19 @@ public partial class MainViewModel : ObservableObject
     private void OpenSettings()
     {
         new SettingsWindow(this).ShowDialog();
-        OnPropertyChanged(nameof(AiConfigured));
+        RaiseSettingsState();
     }
 
     public void RefreshAiState() => OnPropertyChanged(nameof(AiConfigured));
+
+    /// <summary>Settings may switch demo mode, so the badge and both gates are read again with the AI state.</summary>
+    private void RaiseSettingsState()
+    {
+        OnPropertyChanged(nameof(AiConfigured));
+        OnPropertyChanged(nameof(IsDemoMode));
+        OnPropertyChanged(nameof(ShowKubectlGate));
+        OnPropertyChanged(nameof(ShowLicenseGate));
+    }
 
     public LicenseService License => LicenseService.Shared;
 
@@ -292,8 +312,6 @@ public partial class MainViewModel : ObservableObject
     private void OpenLicense()
     {
         new LicenseWindow().ShowDialog();
-        // An activation in the window lifts the licence gate.
-        OnPropertyChanged(nameof(ShowLicenseGate));
     }
 
     [RelayCommand]
@@ -459,8 +477,9 @@ public partial class MainViewModel : ObservableObject
             // below.
             _selectedNamespace = Namespaces.Contains(savedNs) ? savedNs : AllNamespaces;
             OnPropertyChanged(nameof(SelectedNamespace));
-            await RefreshActiveTabAsync();
+            // The overview runs first: it clears Error, which must then come from the tab.
             await FetchClusterSummariesAsync();
+            await RefreshActiveTabAsync();
         }
         catch (Exception ex)
         {
@@ -840,8 +859,9 @@ public partial class MainViewModel : ObservableObject
         // Ticks are skipped while offline to avoid queuing kubectl calls that would fail.
         if (IsOffline) return;
         await FollowActiveContextIfNeededAsync();
+        // The overview clears Error, so it runs before the tab's refresh; the demo has none.
+        if (!DemoMode.IsActive) await FetchClusterSummariesAsync();
         await RefreshActiveTabAsync();
-        await FetchClusterSummariesAsync();
     }
 
     private async Task RefreshActiveTabAsync()

@@ -20,10 +20,12 @@ public partial class PopoverWindow : Window
         DataContext = ViewModel;
         ViewModel.HookNetwork();
         // A window loads once, so the contexts load and the refresh timer starts on the first show.
+        // Settings may have started the timers already (tray → Settings… before any show), so
+        // they are restarted, which leaves one pair running.
         Loaded += async (_, _) =>
         {
             await ViewModel.InitializeAsync();
-            ViewModel.StartAutoRefresh();
+            ViewModel.RestartAutoRefresh();
         };
     }
 

@@ -42,6 +42,9 @@ public sealed class ClusterTests : TestBase, IDisposable
         await Until(() => vm.Deployments.All(d => d.Namespace == "shop") && !vm.IsLoading);
         Assert.Equal(new[] { "web" }, vm.Deployments.Select(d => d.Name));
         Assert.Equal("shop", AppSettings.Shared.NamespacesByContext["dev"]);
+        // The picker writes null while its list is replaced; the saved choice stays.
+        vm.SelectedNamespace = null!;
+        Assert.Equal("shop", AppSettings.Shared.NamespacesByContext["dev"]);
 
         AppSettings.Shared.SelectedContext = "staging";
         AppSettings.Shared.NamespacesByContext["staging"] = "staging";

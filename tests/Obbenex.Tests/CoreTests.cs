@@ -22,6 +22,21 @@ public class CoreTests : TestBase
     }
 
     [Fact]
+    public void TheLicenceGateFollowsALicenceThatEndsOnItsOwn()
+    {
+        var vm = new MainViewModel();
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        try
+        {
+            LicenseService.Shared.Kind = LicenseKind.Expired;
+            Assert.Contains(nameof(MainViewModel.ShowLicenseGate), raised);
+            Assert.True(vm.ShowLicenseGate);
+        }
+        finally { LicenseService.Shared.Refresh(); }
+    }
+
+    [Fact]
     public void LocLoadsTheEnglishTableAndFormatsArguments()
     {
         Assert.Contains("en", Loc.AvailableLanguages());
@@ -187,7 +202,7 @@ public class CoreTests : TestBase
         foreach (var (request, input) in requests)
         {
             Assert.Contains(input, request.RawContent);
-            Assert.Contains("```bash", request.System);
+            Assert.Contains("Windows cmd.exe", request.System);
             Assert.DoesNotContain("ai_title", request.Title);
         }
         Assert.Equal("Diagnose web-1", requests[0].Item1.Title);
