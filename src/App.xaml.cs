@@ -37,7 +37,7 @@ public partial class App : Application
         };
 
         // A failure here leaves no tray icon and no way to quit, so the user is told via the crash
-        // dialog.
+        // dialog and the app ends.
         try
         {
             SetupTrayIcon();
@@ -45,6 +45,8 @@ public partial class App : Application
         catch (Exception ex)
         {
             ReportCrash(ex);
+            Shutdown();
+            return;
         }
         // Daily timer starts its first tick after 24 hours, so an immediate check runs here; both
         // pass true, unlike the menu item which passes false.

@@ -325,12 +325,13 @@ public sealed class KubernetesService
     {
         if (pod.Metadata.Namespace != ns) return false;
         var owners = pod.Metadata.OwnerReferences;
-        // The ReplicaSet owner name is "<deployment>-<hash>", so a prefix test ties the pod to its
-        // Deployment. If no owner matches, the code falls through to the label and name-prefix
+        // The ReplicaSet owner name is "<deployment>-<hash>" and the hash holds no dash, so "web"
+        // does not claim the pods of "web-api". Owner references are authoritative, as in
+        // MatchController; only a pod without owners falls through to the label and name-prefix
         // checks.
-        if (owners is not null
-            && owners.Any(r => r.Kind == "ReplicaSet" && r.Name.StartsWith(name + "-")))
-            return true;
+        if (owners is { Count: > 0 })
+            return owners.Any(r => r.Kind == "ReplicaSet" && r.Name.StartsWith(name + "-")
+                                   && !r.Name[(name.Length + 1)..].Contains('-'));
         var labels = pod.Metadata.Labels ?? new Dictionary<string, string>();
         return labels.GetValueOrDefault("app") == name
             || labels.GetValueOrDefault("app.kubernetes.io/name") == name
@@ -1157,8 +1158,12 @@ public sealed class KubernetesService
             if (proc is null) return null;
             var output = proc.StandardOutput.ReadToEnd();
             proc.WaitForExit();
-            // The first non-empty line of `where` is returned only if that file exists.
-            var line = output.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0);
+            // `where` also lists an extensionless script (az's bash script beside az.cmd), which
+            // cannot be started, so the first .exe, .cmd or .bat match wins, else the first
+            // non-empty line. It is returned only if that file exists.
+            var lines = output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
+            var line = lines.FirstOrDefault(l => Path.GetExtension(l).ToLowerInvariant() is ".exe" or ".cmd" or ".bat")
+                       ?? lines.FirstOrDefault();
             return !string.IsNullOrEmpty(line) && File.Exists(line) ? line : null;
         }
         catch { return null; }

@@ -107,6 +107,7 @@ public sealed class PortForwardService
         {
             try { if (!p.HasExited) p.Kill(entireProcessTree: true); } catch { /* best effort */ }
             _processes.Remove(id);
+            p.Dispose();
         }
 
         var pf = Forwards.FirstOrDefault(f => f.Id == id);
@@ -131,7 +132,7 @@ public sealed class PortForwardService
         // mark.
         Application.Current?.Dispatcher.Invoke(() =>
         {
-            _processes.Remove(id);
+            if (_processes.Remove(id, out var p)) p.Dispose();
             var pf = Forwards.FirstOrDefault(f => f.Id == id);
             if (pf is not null) pf.Status = PortForwardStatus.Failed;
         });

@@ -450,6 +450,9 @@ public partial class MainViewModel : ObservableObject
 
     private async Task SwitchContextAsync()
     {
+        // A fetch still running for the previous context would drop this switch's fetches and
+        // then show its rows under the new context, so the switch waits for it to end.
+        while (IsLoading) await Task.Delay(50);
         // Clear every list before switching so that data from the previous context never shows
         // under the new one. ShowLoading depends on Deployments being empty.
         Deployments = new ObservableCollection<DeploymentViewModel>();

@@ -270,13 +270,18 @@ public partial class LogViewerWindow : Window
     /// exact same structure as the tail of the document ("line\nline2\n..."), so splitting it
     /// gives a leading empty line - which must be skipped or the live-stream updates would
     /// scatter blank lines between lines (the document is fresh from the first render, so no
-    /// extra paragraph is needed to close the last existing line).
+    /// extra paragraph is needed to close the last existing line). A chunk without it follows
+    /// old text that ended with a newline, whose blank last paragraph the first new line replaces.
     /// </summary>
     private void AppendLines(string appended)
     {
         if (appended.StartsWith("\n", StringComparison.Ordinal))
         {
             appended = appended[1..];
+        }
+        else if (_logs.Length > appended.Length)
+        {
+            LogBox.Document.Blocks.Remove(LogBox.Document.Blocks.LastBlock);
         }
 
         foreach (var line in appended.Split('\n'))

@@ -11,6 +11,9 @@ public partial class YamlWindow : Window
     /// </summary>
     private readonly string _kind, _name, _namespace;
 
+    /// <summary>Counts loads, so a slower earlier load does not overwrite a later one.</summary>
+    private int _loads;
+
     public static void ShowFor(string kind, string name, string ns)
     {
         new YamlWindow(kind, name, ns).Show();
@@ -38,7 +41,10 @@ public partial class YamlWindow : Window
         var args = Describe
             ? new[] { "describe", _kind, _name, "-n", _namespace }
             : new[] { "get", _kind, _name, "-n", _namespace, "-o", "yaml" };
-        EditBox.Text = await KubernetesService.Shared.RunKubectlAsync(args, 25);
+        var load = ++_loads;
+        var text = await KubernetesService.Shared.RunKubectlAsync(args, 25);
+        if (load != _loads) return;
+        EditBox.Text = text;
         // describe output cannot be applied.
         EditBox.IsReadOnly = Describe;
         ApplyButton.IsEnabled = !Describe;

@@ -52,6 +52,11 @@ public sealed class ClusterTests : TestBase, IDisposable
         Assert.Equal("staging", again.SelectedContext);
         Assert.Equal("staging", again.SelectedNamespace);
         Assert.Equal(new[] { "api", "redis" }, again.Deployments.Select(d => d.Name).Order());
+
+        // A switch while a fetch of the old context still runs ends with the new context's rows.
+        again.RefreshCommand.Execute(null);
+        again.SelectedContext = "dev";
+        await Until(() => !again.IsSwitchingContext && !again.IsLoading && again.Deployments.Select(d => d.Name).SequenceEqual(["web"]), 10);
     }
 
     [Fact]
@@ -89,7 +94,20 @@ public sealed class ClusterTests : TestBase, IDisposable
         vm.WatchlistOnly = true;
         Assert.Equal(new[] { "postgres" }, vm.FilteredDeployments.Select(d => d.Name));
         Assert.Equal(["payments/postgres"], AppSettings.Shared.Watchlists["dev"]);
+
+        // A workload named after another plus a dash keeps its own pods, and each keeps its row.
+        await Kube.ApplyYamlAsync(Workload("Deployment", "web-api") + "---\n" + Workload("StatefulSet", "web-cache"));
+        var shop = (await Kube.GetWorkloadsAsync("shop")).ToDictionary(d => d.Name, d => d.Pods.Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "web", "web-api", "web-cache" }, shop.Keys.Order());
+        Assert.All(shop["web"], p => Assert.StartsWith("web-6b4c9d7f5-", p));
+        Assert.Equal(["web-cache-0"], shop["web-cache"]);
+        Assert.Single(shop["web-api"]);
     }
+
+    private static string Workload(string kind, string name) =>
+        $"apiVersion: apps/v1\nkind: {kind}\nmetadata:\n  name: {name}\n  namespace: shop\nspec:\n  replicas: 1\n" +
+        $"  selector:\n    matchLabels: {{app: {name}}}\n  template:\n    metadata:\n      labels: {{app: {name}}}\n" +
+        $"    spec:\n      containers:\n      - name: {name}\n        image: nginx:1.27\n";
 
     [Fact]
     public async Task ScaleAndRestartPodChangeThePods()

@@ -17,6 +17,7 @@ public sealed class HelmAndCloudTests : TestBase, IDisposable
     {
         Environment.SetEnvironmentVariable("PATH", _path);
         Environment.SetEnvironmentVariable("KUBECONFIG", null);
+        Environment.SetEnvironmentVariable("PATHEXT", null);
         _cluster.Dispose();
     }
 
@@ -92,6 +93,17 @@ public sealed class HelmAndCloudTests : TestBase, IDisposable
         Environment.SetEnvironmentVariable("KUBECONFIG", _cluster.Kubeconfig);
         var ex = await Assert.ThrowsAsync<Exception>(() => Kube.LoginGkeAsync("", "europe-west1", "prod", zonal: false));
         Assert.Equal("ERROR: (gcloud.container.clusters.get-credentials) The required property [project] is not currently set.", ex.Message);
+
+        // The az install holds a bash script beside its shim, and `where` lists the script first.
+        var dir = Directory.CreateDirectory(Path.Combine(TestSetup.Temp, Guid.NewGuid().ToString("n"))).FullName;
+        foreach (var (name, body) in new[] { ("az", "echo 'not a valid Win32 application' >&2; exit 1"), ("az.exe", $"exec '{TestSetup.Stubs}/az' \"$@\"") })
+        {
+            File.WriteAllText(Path.Combine(dir, name), "#!/bin/sh\n" + body + "\n");
+            File.SetUnixFileMode(Path.Combine(dir, name), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + _path);
+        Environment.SetEnvironmentVariable("PATHEXT", ".COM;.EXE;.BAT;.CMD");
+        await Kube.LoginAksAsync("shop-rg", "prod-aks");
 
         OnlyWhereOnPath();
         Assert.False(Kube.IsCliInstalled("az"));

@@ -88,6 +88,8 @@ public sealed class TerminalView : System.Windows.Controls.Control
         catch (Exception ex)
         {
             Feed("\r\n[obbenex] terminal failed: " + ex.Message + "\r\n");
+            // The failed session is released, so IsRunning is false and a later Start retries.
+            Shutdown();
             return;
         }
 
