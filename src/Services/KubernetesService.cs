@@ -358,7 +358,7 @@ public sealed class KubernetesService
         var first = statuses.FirstOrDefault();
         // A pod missing from the metrics map leaves m as default (null strings), so both
         // percentage blocks are skipped.
-        metrics.TryGetValue(pod.Metadata.Name, out var m);
+        metrics.TryGetValue($"{ns}/{pod.Metadata.Name}", out var m);
         var serverStart = pod.Status?.StartTime ?? first?.State?.Running?.StartedAt;
         var uptime = CalculateUptime(serverStart);
         double? cpuPercent = null, memPercent = null;
@@ -706,8 +706,11 @@ public sealed class KubernetesService
         var top = await RunKubectlAsync(new[] { "top", "pods", "-n", ns, "--containers", "--no-headers" }, 10);
         top = top.Trim();
         // kubectl top prints one row per container, with the pod name first. Rows are kept when
-        // they start with "<name>-", which is how controller-created pod names begin.
-        var ownLines = string.Join("\n", top.Split('\n').Where(l => l.StartsWith(name + "-", StringComparison.Ordinal)));
+        // the pod name is "<name>-" and a suffix of the kind's form, "<hash>-<id>" for a
+        // Deployment and "<id>" otherwise, so "web" does not take the rows of "web-api".
+        var dashes = kind == "deployment" ? 1 : 0;
+        var ownLines = string.Join("\n", top.Split('\n').Where(l => l.StartsWith(name + "-", StringComparison.Ordinal)
+            && l.Split(' ')[0][(name.Length + 1)..].Count(c => c == '-') == dashes));
         if (ownLines.Length > 0)
         {
             sections.Add("CURRENT USAGE (kubectl top, CPU/Memory per container):\n" + ownLines);
@@ -1284,11 +1287,10 @@ public sealed class KubernetesService
             {
                 var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 // With --all-namespaces each row is "NAMESPACE NAME CPU MEMORY", otherwise "NAME
-                // CPU MEMORY", so the name and usage columns shift by one. The map is keyed by pod
-                // name alone, so same-named pods in different namespaces overwrite each other and
-                // the last row wins.
-                if (ns is null && parts.Length >= 4) map[parts[1]] = (parts[2], parts[3]);
-                else if (parts.Length >= 3) map[parts[0]] = (parts[1], parts[2]);
+                // CPU MEMORY", so the name and usage columns shift by one. The map is keyed
+                // "namespace/name", so same-named pods in different namespaces keep their own rows.
+                if (ns is null && parts.Length >= 4) map[$"{parts[0]}/{parts[1]}"] = (parts[2], parts[3]);
+                else if (parts.Length >= 3) map[$"{ns}/{parts[0]}"] = (parts[1], parts[2]);
             }
         }
         catch { }

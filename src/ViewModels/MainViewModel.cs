@@ -595,16 +595,17 @@ public partial class MainViewModel : ObservableObject
     /// each pod row.
     private void RecordMetrics(IReadOnlyList<DeploymentViewModel> deps)
     {
-        // History is keyed by pod name only, so pods with the same name in two namespaces share
-        // one series.
+        // History is keyed "namespace/name", so pods with the same name in two namespaces keep
+        // their own series.
         var present = new HashSet<string>();
         var stamp = DateTime.UtcNow;
         foreach (var dep in deps)
             foreach (var pod in dep.Pods)
             {
-                present.Add(pod.Name);
-                if (pod.CpuPercent is { } cpu) AppendHistory(_cpuHistory, pod.Name, cpu, stamp);
-                if (pod.MemoryPercent is { } mem) AppendHistory(_memHistory, pod.Name, mem, stamp);
+                var key = $"{pod.Namespace}/{pod.Name}";
+                present.Add(key);
+                if (pod.CpuPercent is { } cpu) AppendHistory(_cpuHistory, key, cpu, stamp);
+                if (pod.MemoryPercent is { } mem) AppendHistory(_memHistory, key, mem, stamp);
             }
         // Drop history for pods that no longer exist
         foreach (var k in _cpuHistory.Keys.Where(k => !present.Contains(k)).ToList()) _cpuHistory.Remove(k);
@@ -615,8 +616,8 @@ public partial class MainViewModel : ObservableObject
             {
                 // Arrays are copied so the rows never hold the live lists that later fetches
                 // change.
-                pod.CpuHistory = _cpuHistory.TryGetValue(pod.Name, out var c) ? c.ToArray() : Array.Empty<MetricSample>();
-                pod.MemHistory = _memHistory.TryGetValue(pod.Name, out var m) ? m.ToArray() : Array.Empty<MetricSample>();
+                pod.CpuHistory = _cpuHistory.TryGetValue($"{pod.Namespace}/{pod.Name}", out var c) ? c.ToArray() : Array.Empty<MetricSample>();
+                pod.MemHistory = _memHistory.TryGetValue($"{pod.Namespace}/{pod.Name}", out var m) ? m.ToArray() : Array.Empty<MetricSample>();
                 pod.IsMuted = _mutedPods.Contains(pod.Name);
             }
 

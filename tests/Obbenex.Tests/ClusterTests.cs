@@ -95,13 +95,15 @@ public sealed class ClusterTests : TestBase, IDisposable
         Assert.Equal(new[] { "postgres" }, vm.FilteredDeployments.Select(d => d.Name));
         Assert.Equal(["payments/postgres"], AppSettings.Shared.Watchlists["dev"]);
 
-        // A workload named after another plus a dash keeps its own pods, and each keeps its row.
-        await Kube.ApplyYamlAsync(Workload("Deployment", "web-api") + "---\n" + Workload("StatefulSet", "web-cache"));
-        var shop = (await Kube.GetWorkloadsAsync("shop")).ToDictionary(d => d.Name, d => d.Pods.Select(p => p.Name).ToList());
-        Assert.Equal(new[] { "web", "web-api", "web-cache" }, shop.Keys.Order());
-        Assert.All(shop["web"], p => Assert.StartsWith("web-6b4c9d7f5-", p));
-        Assert.Equal(["web-cache-0"], shop["web-cache"]);
+        // A workload named after another plus a dash keeps its own pods, and each keeps its row; a
+        // pod named as one in another namespace keeps its own usage.
+        await Kube.ApplyYamlAsync(string.Join("---\n", Workload("Deployment", "web-api"), Workload("StatefulSet", "web-cache"), Workload("StatefulSet", "postgres")));
+        var shop = (await Kube.GetWorkloadsAsync(null)).Where(d => d.Namespace == "shop").ToDictionary(d => d.Name, d => d.Pods);
+        Assert.Equal(new[] { "postgres", "web", "web-api", "web-cache" }, shop.Keys.Order());
+        Assert.All(shop["web"], p => Assert.StartsWith("web-6b4c9d7f5-", p.Name));
+        Assert.Equal(["web-cache-0"], shop["web-cache"].Select(p => p.Name));
         Assert.Single(shop["web-api"]);
+        Assert.Null(shop["postgres"].Single().CpuUsage);
     }
 
     private static string Workload(string kind, string name) =>
