@@ -23,7 +23,7 @@ public sealed class TerminalView : System.Windows.Controls.Control
     private double _cellW = 8;
     private double _cellH = 16;
     private double _fontSize = 13;
-    private double _dpi = 1.0;
+    private double _pixelsPerDip = 1.0;
 
     private PseudoConsoleSession? _session;
     private TerminalEmulator? _emu;
@@ -60,8 +60,8 @@ public sealed class TerminalView : System.Windows.Controls.Control
         if (_started) return;
         _started = true;
 
-        // The DPI is read once at start and used as pixels-per-dip for the text layout.
-        _dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        // The pixels-per-dip scale is read once at start and used for the text layout.
+        _pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
 
         var (cols, rows) = Grid();
         _emu = new TerminalEmulator(cols, rows);
@@ -219,7 +219,7 @@ public sealed class TerminalView : System.Windows.Controls.Control
                 if (text.TrimEnd().Length > 0)
                 {
                     var ft = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
-                        bold ? _bold : _typeface, _fontSize, fg, _dpi);
+                        bold ? _bold : _typeface, _fontSize, fg, _pixelsPerDip);
                     dc.DrawText(ft, new Point(x0 * _cellW, py));
                 }
                 x0 = x;
