@@ -34,9 +34,6 @@ public sealed class KubernetesService
         if (_cachedKubectlPath is not null && File.Exists(_cachedKubectlPath))
             return _cachedKubectlPath;
 
-        // Bare command names used when no install location is found
-        var commands = new List<string> { "kubectl.exe", "kubectl" };
-
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var fallbackPaths = new[]
         {
@@ -83,7 +80,7 @@ public sealed class KubernetesService
 
         // As a bare name, Process.Start resolves the command through PATH. If kubectl is absent,
         // the start throws in the caller.
-        _cachedKubectlPath = commands[0];
+        _cachedKubectlPath = "kubectl.exe";
         return _cachedKubectlPath;
     }
 
