@@ -1,5 +1,3 @@
-using Obbenex.Models;
-
 namespace Obbenex.Models;
 
 public sealed class EventViewModel

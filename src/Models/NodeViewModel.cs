@@ -1,5 +1,4 @@
 using Obbenex.Localization;
-using Obbenex.Models;
 
 namespace Obbenex.Models;
 

@@ -1,5 +1,3 @@
-using Obbenex.Localization;
-
 namespace Obbenex.Services;
 
 /// <summary>

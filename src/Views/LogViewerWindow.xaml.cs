@@ -1,4 +1,3 @@
-using System.CodeDom;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
