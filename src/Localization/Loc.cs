@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows;
 using System.Windows.Markup;
 
 namespace Obbenex.Localization;

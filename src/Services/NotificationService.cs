@@ -1,4 +1,3 @@
-using System.Windows.Threading;
 using H.NotifyIcon;
 using H.NotifyIcon.Core;
 

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -8,9 +7,7 @@ using Obbenex.Localization;
 using Obbenex.Models;
 using Obbenex.Services;
 using Obbenex.Views;
-using Microsoft.Win32;
 using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
-using IOPath = System.IO.Path;
 
 namespace Obbenex.ViewModels;
 

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Obbenex.Localization;
 using Obbenex.Services;
-using Obbenex.Views.Terminal;
 using Color = System.Windows.Media.Color;
 using Clipboard = System.Windows.Clipboard;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using Obbenex.Views.Terminal;
 
 namespace Obbenex.Views;
 
